@@ -7,6 +7,7 @@ using System.Security;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
+using Zalletia.ExtraTools;
 
 internal static class CryptoHelper
 {
@@ -91,8 +92,9 @@ internal static class CryptoHelper
 			text
 		});
 		// The salt is XORed into the AES part of the key only, cycling over it and skipping the
-		// first four bytes. With a 20-byte key, salt char 16 lands on byte 4 again.
-		for (int i = 0; i < GetLength(salt); i++)
+		// first four bytes. With a 20-byte key, salt char 16 lands on byte 4 again. A null salt
+		// mixes nothing in.
+		for (int i = 0; salt != null && i < GetLength(salt); i++)
 		{
 			keyBytes[4 + i % (keyBytes.Length - 4)] ^= (byte)CharAt(salt, i);
 		}
@@ -270,6 +272,7 @@ internal static class CryptoHelper
 		public StoredKey(uint seed, string token, SecureString secureStringForAes)
 		{
 			this.seed = seed;
+			this.ahc = seed;
 			this.pattern = token;
 			this.password = secureStringForAes;
 		}
