@@ -25,7 +25,7 @@ internal partial class SceneLoader
 		{
 			openerName = name;
 			this.opener = opener;
-			PackageReader.Create(path, this, SaveMode.Exact, SaveOptions.Little);
+			CreateReader().LoadFile(path, this, null, null);
 			openerName = null;
 			this.opener = null;
 		}
@@ -73,6 +73,120 @@ internal partial class SceneLoader
 					DisposeObject(stream);
 				}
 			}
+		}
+
+		public IModelDocument LoadFile(string filename, IExporter exporter, IImporter importer, IProgressSink progress)
+		{
+			if (!FileExists(filename))
+			{
+				throw CreateNotFoundError(filename);
+			}
+			SceneBinaryReader reader = new SceneBinaryReader(filename);
+			try
+			{
+				return Load(filename, reader, exporter, importer, progress);
+			}
+			finally
+			{
+				DisposeObject(reader);
+			}
+		}
+
+		/// <summary>
+		/// The caller's stream is read from its position and left open.
+		/// </summary>
+		public IModelDocument LoadStream(Stream stream, IExporter exporter, IImporter importer, IProgressSink progress)
+		{
+			return Load(null, new SceneBinaryReader(stream), exporter, importer, progress);
+		}
+
+		public IModelDocument CreateEmpty()
+		{
+			SceneLoader document = new SceneLoader(null);
+			document.SetRoot(new ModelHeader());
+			document.SetSections(new Dictionary<string, Metadata>());
+			document.SetBlobs(new Dictionary<string, byte[]>());
+			document.SetMaterials(new Dictionary<string, Model>());
+			document.SetRootNode(new Node
+			{
+				Kind = MeshType.Base,
+				Name = "",
+				Children = new List<Node>(),
+				Transform = new float[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 }
+			});
+			return document;
+		}
+
+		private SceneLoader Load(string path, SceneBinaryReader reader, IExporter exporter, IImporter importer, IProgressSink progress)
+		{
+			Metadata = exporter;
+			Layout = importer;
+			Info = progress;
+			IModelView view = reader;
+			SceneLoader document = new SceneLoader(path);
+			Info?.Report("header");
+			document.SetRoot(reader.ReadHeader());
+			Info?.Report("sections");
+			Dictionary<string, Metadata> sections = new Dictionary<string, Metadata>();
+			Dictionary<string, byte[]> blobs = new Dictionary<string, byte[]>();
+			int sectionCount = reader.ReadInt32();
+			for (int i = 0; i < sectionCount; i++)
+			{
+				Metadata section = reader.ReadSection();
+				sections[section.Key] = section;
+				byte[] data;
+				if (Metadata != null)
+				{
+					// An exporter that returns null keeps no bytes for the section.
+					Metadata.Report(section.Key);
+					data = Metadata.Export(section.Key, reader, section.Priority);
+				}
+				else
+				{
+					data = MemoryGuard.CreateForBytes(section.Priority).InvokeWithRetry(() => reader.ReadBytes(section.Priority));
+				}
+				if (data != null)
+				{
+					blobs[section.Key] = data;
+				}
+			}
+			document.SetSections(sections);
+			document.SetBlobs(blobs);
+			Info?.Report("models");
+			Dictionary<string, Model> models = new Dictionary<string, Model>();
+			int modelCount = reader.ReadInt32();
+			for (int i = 0; i < modelCount; i++)
+			{
+				Model model;
+				if (Layout != null)
+				{
+					Layout.Report("model " + i);
+					model = Layout.Import(reader);
+				}
+				else
+				{
+					model = view.GetCurrentModel();
+				}
+				models[model.Name] = model;
+			}
+			document.SetMaterials(models);
+			Info?.Report("nodes");
+			document.SetRootNode(ReadNode(view));
+			return document;
+		}
+
+		/// <summary>
+		/// A node is followed by its children; GetSelection gives their count as the capacity of the
+		/// node's Children list.
+		/// </summary>
+		private static Node ReadNode(IModelView view)
+		{
+			Node node = view.GetSelection();
+			for (int i = 0; i < node.Children.Capacity; i++)
+			{
+				node.Children.Add(ReadNode(view));
+			}
+			return node;
 		}
 
 		public IExporter Metadata
@@ -208,7 +322,7 @@ internal partial class SceneLoader
 				};
 			}
 
-			public Model ReadModel()
+			public Model GetCurrentModel()
 			{
 				Model model = new Model
 				{
@@ -287,11 +401,7 @@ internal partial class SceneLoader
 						node.Indices = ReadItems((int)ReadUInt32(), () => ReadUInt16());
 						node.Flags = ReadUInt32();
 						node.Hash = ReadUInt32();
-						node.MinBound = ReadSingle();
-						node.MaxBound = ReadSingle();
-						node.Pivot = ReadVector3();
-						node.Radius = ReadSingle();
-						node.HasBones = ReadBoolean();
+						node.Signature = ReadBytes(8);
 						break;
 					case MeshType.SkinnedMesh:
 						node.HasNormals = ReadBoolean();
@@ -327,7 +437,9 @@ internal partial class SceneLoader
 						node.Hash = ReadUInt32();
 						node.MinBound = ReadSingle();
 						node.MaxBound = ReadSingle();
-						node.HasBones = true;
+						node.Pivot = ReadVector3();
+						node.Radius = ReadSingle();
+						node.HasBones = ReadBoolean();
 						break;
 				}
 				return node;
@@ -371,11 +483,7 @@ internal partial class SceneLoader
 						Skip(2 * (int)ReadUInt32());
 						node.Flags = ReadUInt32();
 						node.Hash = ReadUInt32();
-						node.MinBound = ReadSingle();
-						node.MaxBound = ReadSingle();
-						node.Pivot = ReadVector3();
-						node.Radius = ReadSingle();
-						node.HasBones = ReadBoolean();
+						node.Signature = ReadBytes(8);
 						break;
 					case MeshType.SkinnedMesh:
 						node.HasNormals = ReadBoolean();
@@ -395,8 +503,11 @@ internal partial class SceneLoader
 						Skip(2 * (int)ReadUInt32());
 						node.Flags = ReadUInt32();
 						node.Hash = ReadUInt32();
-						node.Signature = ReadBytes(8);
-						node.HasBones = true;
+						node.MinBound = ReadSingle();
+						node.MaxBound = ReadSingle();
+						node.Pivot = ReadVector3();
+						node.Radius = ReadSingle();
+						node.HasBones = ReadBoolean();
 						break;
 				}
 				return node;
@@ -415,7 +526,7 @@ internal partial class SceneLoader
 					case MeshType.Mesh:
 						Skip(4);
 						Skip(44 * (int)ReadUInt32());
-						Skip(2 * (int)ReadUInt32() + 33);
+						Skip(2 * (int)ReadUInt32() + 16);
 						break;
 					case MeshType.SkinnedMesh:
 						Skip(4);
@@ -426,7 +537,7 @@ internal partial class SceneLoader
 							Skip(64);
 						}
 						Skip(76 * (int)ReadUInt32());
-						Skip(2 * (int)ReadUInt32() + 16);
+						Skip(2 * (int)ReadUInt32() + 33);
 						break;
 				}
 				return childCount;
