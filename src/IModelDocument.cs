@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 
 interface IModelDocument
@@ -15,4 +16,9 @@ interface IModelDocument
     void RemoveNode(string name);
     bool IsModified();
     void SetValue([Localizable(false)] string key, string value);
+    ModelHeader Header { get; }
+    Dictionary<string, Metadata> Entries { get; }
+    Dictionary<string, byte[]> EntryData { get; }
+    Dictionary<string, Model> Models { get; }
+    Node Root { get; }
 }

@@ -3,6 +3,8 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Text;
 
 internal partial class SceneLoader : IModelDocument
 {
@@ -92,6 +94,107 @@ internal partial class SceneLoader : IModelDocument
 		isValid = value;
 	}
 
+	public ModelHeader Header => root;
+
+	public Dictionary<string, Metadata> Entries => sections;
+
+	public Dictionary<string, byte[]> EntryData => blobs;
+
+	public Dictionary<string, Model> Models => materials;
+
+	public Node Root => rootNode;
+
+	/// <summary>
+	/// The model at that position in load order, null past the end.
+	/// </summary>
+	public Model GetModel(uint index)
+	{
+		return index < materials.Count ? materials.Values.ElementAt((int)index) : null;
+	}
+
+	public Node FindFirstNode(Func<Node, bool> predicate)
+	{
+		foreach (Node node in EnumerateNodes())
+		{
+			if (predicate(node))
+			{
+				return node;
+			}
+		}
+		return null;
+	}
+
+	public Node FindNode(string name)
+	{
+		return FindFirstNode(new NameFilter { Name = name }.Matches);
+	}
+
+	/// <summary>
+	/// The node's position in EnumerateNodes' order, -1 when no node has that name.
+	/// </summary>
+	public int IndexOfNode(string name)
+	{
+		int index = 0;
+		foreach (Node node in EnumerateNodes())
+		{
+			if (AreEqual(node.Name, name))
+			{
+				return index;
+			}
+			index++;
+		}
+		return -1;
+	}
+
+	/// <summary>
+	/// Names split at '/' are walked from the root; null when one is missing.
+	/// </summary>
+	public Node FindNodeByPath(string path)
+	{
+		Node node = rootNode;
+		foreach (string name in SplitText(path, new char[] { '/' }, StringSplitOptions.None))
+		{
+			node = node.FindChild(name);
+			if (node == null)
+			{
+				return null;
+			}
+		}
+		return node;
+	}
+
+	/// <summary>
+	/// Removes every node of that name under the root's dummies.
+	/// </summary>
+	public void RemoveNode(string name)
+	{
+		if (IndexOfChild(rootNode, name) > 0)
+		{
+			SetIsValid(false);
+		}
+	}
+
+	/// <summary>
+	/// The document is valid until RemoveNode removes a node or SetValue runs.
+	/// </summary>
+	public bool IsModified()
+	{
+		return !GetIsValid();
+	}
+
+	/// <summary>
+	/// The section named key, added enabled when missing, holds the UTF-8 bytes of value.
+	/// </summary>
+	public void SetValue(string key, string value)
+	{
+		if (!sections.ContainsKey(key))
+		{
+			sections[key] = new Metadata { Key = key, IsEnabled = true };
+		}
+		blobs[key] = Encoding.UTF8.GetBytes(value);
+		SetIsValid(false);
+	}
+
 	private string FindPath(Node parent, Node target)
 	{
 		if (parent.Children.IndexOf(target) != -1)
@@ -143,6 +246,45 @@ internal partial class SceneLoader : IModelDocument
 		foreach (Node child in node.Children)
 		{
 			WriteTree(writer, child);
+		}
+	}
+
+	/// <summary>
+	/// Exports the scene as an IDiB model file. A section whose bytes were not kept at load is
+	/// copied from the source file.
+	/// </summary>
+	public void Save(string path)
+	{
+		WriteContext context = new WriteContext();
+		context.writer = new ModelWriter(OpenFile(path, FileMode.Create, FileAccess.ReadWrite));
+		try
+		{
+			context.writer.Write8(root);
+			WriteInt(context.writer, sections.Count);
+			foreach (Metadata section in sections.Values)
+			{
+				if (blobs.TryGetValue(section.Key, out byte[] data))
+				{
+					section.Priority = data.Length;
+					context.writer.Write2(section);
+					WriteBytes(context.writer, data);
+				}
+				else
+				{
+					SectionWriter sectionWriter = new SectionWriter { section = section, context = context };
+					new FileSource(sourcePath).RegisterOpener(section.Key, sectionWriter.OpenSection);
+				}
+			}
+			WriteInt(context.writer, materials.Count);
+			foreach (Model model in materials.Values)
+			{
+				context.writer.Write7(model);
+			}
+			WriteTree(context.writer, rootNode);
+		}
+		finally
+		{
+			DisposeSafely(context.writer);
 		}
 	}
 
@@ -213,6 +355,30 @@ internal partial class SceneLoader : IModelDocument
 		[DebuggerHidden]
 		void IDisposable.Dispose()
 		{
+		}
+
+		/// <summary>
+		/// The root first, then each level in order.
+		/// </summary>
+		bool IEnumerator.MoveNext()
+		{
+			if (state == 0)
+			{
+				queue = new Queue<Node>();
+				queue.Enqueue(owner.rootNode);
+				state = 1;
+			}
+			if (state != 1 || queue.Count == 0)
+			{
+				state = -1;
+				return false;
+			}
+			current = queue.Dequeue();
+			foreach (Node child in current.Children)
+			{
+				queue.Enqueue(child);
+			}
+			return true;
 		}
 
 		Node IEnumerator<Node>.Current

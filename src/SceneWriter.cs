@@ -16,6 +16,11 @@ internal sealed class SceneWriter : PrefixedBinaryWriter
 	public static bool IsLegacy;
 	public static bool UseAlignment;
 	private static readonly float[] DefaultTransform;
+	static SceneWriter()
+	{
+		Padding = new byte[16];
+		DefaultTransform = new float[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 };
+	}
 	public SceneWriter(string path) : base(path)
 	{
 		// Every file begins with the ASCII header; when Header is null, the literal "Header" is
@@ -197,9 +202,8 @@ internal sealed class SceneWriter : PrefixedBinaryWriter
 	}
 	private void WriteNode(Node node, int depth = 0)
 	{
-		// depth is never negative in the shown calls, so every Base node counts as a root whenever
-		// HasChildren is set.
-		bool isRoot = HasChildren && depth > -1 && node.Kind == MeshType.Base;
+		// With HasChildren set, only the root (depth 0) gets the trailer.
+		bool isRoot = HasChildren && depth == 0 && node.Kind == MeshType.Base;
 		WriteGeometry(node, isRoot);
 		if (isRoot) WriteTrailer();
 		foreach (Node child in node.Children) WriteNode(child, depth + 1);
