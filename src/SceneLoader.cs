@@ -263,15 +263,14 @@ internal partial class SceneLoader : IModelDocument
 			WriteInt(context.writer, sections.Count);
 			foreach (Metadata section in sections.Values)
 			{
+				SectionWriter sectionWriter = new SectionWriter { section = section, context = context };
 				if (blobs.TryGetValue(section.Key, out byte[] data))
 				{
-					section.Priority = data.Length;
-					context.writer.Write2(section);
+					sectionWriter.OpenSection(data.Length);
 					WriteBytes(context.writer, data);
 				}
 				else
 				{
-					SectionWriter sectionWriter = new SectionWriter { section = section, context = context };
 					new FileSource(sourcePath).RegisterOpener(section.Key, sectionWriter.OpenSection);
 				}
 			}
