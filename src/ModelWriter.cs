@@ -19,22 +19,22 @@ sealed class ModelWriter : PrefixedBinaryWriter
     /// The blend mode is stored as one byte, while depth mode and mesh type are stored as four-byte
     /// ints; a reader must use the same widths.
     /// </summary>
-    public void Write6(AlphaMode mode)
+    public void WriteBlendMode(AlphaMode mode)
     {
         this.Write((byte)mode);
     }
 
-    public void Write5(DepthMode mode)
+    public void WriteDepthMode(DepthMode mode)
     {
         this.Write((int)mode);
     }
 
-    public void Write3(MeshType type)
+    public void WriteMeshType(MeshType type)
     {
         this.Write((int)type);
     }
 
-    public void Write8(ModelHeader header)
+    public void WriteHeader(ModelHeader header)
     {
         this.Write(header.Version);
 
@@ -46,7 +46,7 @@ sealed class ModelWriter : PrefixedBinaryWriter
         }
     }
 
-    public void Write2(Metadata metadata)
+    public void WriteTableEntry(Metadata metadata)
     {
         // Enabled is stored as an int of 0 or 1, not as a bool byte.
         this.Write(metadata.IsEnabled ? 1 : 0);
@@ -54,13 +54,13 @@ sealed class ModelWriter : PrefixedBinaryWriter
         this.Write(metadata.Priority);
     }
 
-    public void Write7(Model model)
+    public void WriteModel(Model model)
     {
         this.Write(model.Name);
         this.Write(model.Description);
-        this.Write6(model.BlendMode);
+        this.WriteBlendMode(model.BlendMode);
         this.Write(model.IsTwoSided);
-        this.Write5(model.DepthMode);
+        this.WriteDepthMode(model.DepthMode);
 
         // Each list is preceded by its element count so a reader knows how many records follow.
         this.Write(model.Channels.Length);
@@ -94,9 +94,9 @@ sealed class ModelWriter : PrefixedBinaryWriter
     /// Kind, name, child count and hidden flag come first for every node; only the child count is
     /// written here, not the children themselves.
     /// </summary>
-    public void Write4(Node node)
+    public void WriteGeometry(Node node)
     {
-        this.Write3(node.Kind);
+        this.WriteMeshType(node.Kind);
         this.Write(node.Name);
         this.Write(node.Children.Count);
         this.Write(node.IsHidden);

@@ -242,7 +242,7 @@ internal partial class SceneLoader : IModelDocument
 
 	private static void WriteTree(ModelWriter writer, Node node)
 	{
-		writer.Write4(node);
+		writer.WriteGeometry(node);
 		foreach (Node child in node.Children)
 		{
 			WriteTree(writer, child);
@@ -259,7 +259,7 @@ internal partial class SceneLoader : IModelDocument
 		context.writer = new ModelWriter(OpenFile(path, FileMode.Create, FileAccess.ReadWrite));
 		try
 		{
-			context.writer.Write8(root);
+			context.writer.WriteHeader(root);
 			WriteInt(context.writer, sections.Count);
 			foreach (Metadata section in sections.Values)
 			{
@@ -277,7 +277,7 @@ internal partial class SceneLoader : IModelDocument
 			WriteInt(context.writer, materials.Count);
 			foreach (Model model in materials.Values)
 			{
-				context.writer.Write7(model);
+				context.writer.WriteModel(model);
 			}
 			WriteTree(context.writer, rootNode);
 		}
@@ -467,7 +467,7 @@ internal partial class SceneLoader : IModelDocument
 		internal Stream OpenSection(int priority)
 		{
 			section.Priority = priority;
-			context.writer.Write2(section);
+			context.writer.WriteTableEntry(section);
 			FlushWriter(context.writer);
 			return GetBaseStream(context.writer);
 		}

@@ -31,11 +31,11 @@ internal sealed class SceneWriter : PrefixedBinaryWriter
 	{
 		Write(Encoding.ASCII.GetBytes(Header ?? ("Header")));
 	}
-	public void WriteByteEnum(AlphaMode mode)
+	public void WriteBlendMode(AlphaMode mode)
 	{
 		Write((byte)mode);
 	}
-	public void WriteNodeKind(DepthMode mode)
+	public void WriteDepthMode(DepthMode mode)
 	{
 		Write((int)mode);
 	}
@@ -43,7 +43,7 @@ internal sealed class SceneWriter : PrefixedBinaryWriter
 	{
 		Write((int)type);
 	}
-	public void WriteChunk(ModelHeader header)
+	public void WriteHeader(ModelHeader header)
 	{
 		if (WriteNames)
 		{
@@ -62,13 +62,13 @@ internal sealed class SceneWriter : PrefixedBinaryWriter
 		Write(m.Key);
 		Write(m.Priority);
 	}
-	public void WriteMesh(Model m)
+	public void WriteModel(Model m)
 	{
 		Write(m.Name);
 		Write(m.Description);
-		WriteByteEnum(m.BlendMode);
+		WriteBlendMode(m.BlendMode);
 		Write(m.IsTwoSided);
-		WriteNodeKind(m.DepthMode);
+		WriteDepthMode(m.DepthMode);
 		Write(m.Channels.Length);
 		for (int j = 0; j < m.Channels.Length; j++)
 		{
@@ -212,7 +212,7 @@ internal sealed class SceneWriter : PrefixedBinaryWriter
 	{
 		using (SceneWriter writer = new SceneWriter(File.Open(path, FileMode.Create, FileAccess.ReadWrite)))
 		{
-			writer.WriteChunk(document.Header);
+			writer.WriteHeader(document.Header);
 			// The entry count written here must equal the number of table entries that follow:
 			// each document entry, a duplicate per entry when WriteExtras is set, and one each for
 			// SceneName and UseAlignment.
@@ -248,7 +248,7 @@ internal sealed class SceneWriter : PrefixedBinaryWriter
 			if (IsLegacy) modelCount++;
 			writer.Write(modelCount);
 			if (IsLegacy) writer.WriteFooter();
-			foreach (Model model in document.Models.Values) writer.WriteMesh(model);
+			foreach (Model model in document.Models.Values) writer.WriteModel(model);
 			writer.WriteNode(document.Root, 0);
 			if (extras != null)
 			{

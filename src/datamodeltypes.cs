@@ -34,7 +34,7 @@ enum MeshType
 }
 
 /// <summary>
-/// Version and Flags are written by ModelWriter.Write8; Flags is only written when Version is above
+/// Version and Flags are written by ModelWriter.WriteHeader; Flags is only written when Version is above
 /// 5.
 /// </summary>
 class ModelHeader
