@@ -28,8 +28,8 @@ interface IStreamRegistry
 
 interface IModelView
 {
-    void Clear();
-    Model GetCurrentModel();
-    Node GetRoot();
-    Node GetSelection();
+    void SkipModel();
+    Model ReadModel();
+    Node ReadNodeWithoutGeometry();
+    Node ReadNode();
 }

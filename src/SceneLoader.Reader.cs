@@ -53,11 +53,11 @@ internal partial class SceneLoader
 
 	private partial class SceneReader : IModelLoader
 	{
-		private IExporter metadata;
+		private IExporter exporter;
 
-		private IImporter layout;
+		private IImporter importer;
 
-		private IProgressSink info;
+		private IProgressSink progress;
 
 		public IModelDocument LoadBytes(byte[] data, IExporter exporter = null)
 		{
@@ -119,14 +119,13 @@ internal partial class SceneLoader
 
 		private SceneLoader Load(string path, SceneBinaryReader reader, IExporter exporter, IImporter importer, IProgressSink progress)
 		{
-			Metadata = exporter;
-			Layout = importer;
-			Info = progress;
-			IModelView view = reader;
+			Exporter = exporter;
+			Importer = importer;
+			Progress = progress;
 			SceneLoader document = new SceneLoader(path);
-			Info?.Report("header");
+			Progress?.Report("header");
 			document.SetRoot(reader.ReadHeader());
-			Info?.Report("sections");
+			Progress?.Report("sections");
 			Dictionary<string, Metadata> sections = new Dictionary<string, Metadata>();
 			Dictionary<string, byte[]> blobs = new Dictionary<string, byte[]>();
 			int sectionCount = reader.ReadInt32();
@@ -135,11 +134,11 @@ internal partial class SceneLoader
 				Metadata section = reader.ReadSection();
 				sections[section.Key] = section;
 				byte[] data;
-				if (Metadata != null)
+				if (Exporter != null)
 				{
 					// An exporter that returns null keeps no bytes for the section.
-					Metadata.Report(section.Key);
-					data = Metadata.Export(section.Key, reader, section.Priority);
+					Exporter.Report(section.Key);
+					data = Exporter.Export(section.Key, reader, section.Priority);
 				}
 				else
 				{
@@ -152,76 +151,76 @@ internal partial class SceneLoader
 			}
 			document.SetSections(sections);
 			document.SetBlobs(blobs);
-			Info?.Report("models");
+			Progress?.Report("models");
 			Dictionary<string, Model> models = new Dictionary<string, Model>();
 			int modelCount = reader.ReadInt32();
 			for (int i = 0; i < modelCount; i++)
 			{
 				Model model;
-				if (Layout != null)
+				if (Importer != null)
 				{
-					Layout.Report("model " + i);
-					model = Layout.Import(reader);
+					Importer.Report("model " + i);
+					model = Importer.Import(reader);
 				}
 				else
 				{
-					model = view.GetCurrentModel();
+					model = reader.ReadModel();
 				}
 				models[model.Name] = model;
 			}
 			document.SetMaterials(models);
-			Info?.Report("nodes");
-			document.SetRootNode(ReadNode(view));
+			Progress?.Report("nodes");
+			document.SetRootNode(ReadTree(reader));
 			return document;
 		}
 
 		/// <summary>
-		/// A node is followed by its children; GetSelection gives their count as the capacity of the
+		/// A node is followed by its children; ReadNode gives their count as the capacity of the
 		/// node's Children list.
 		/// </summary>
-		private static Node ReadNode(IModelView view)
+		private static Node ReadTree(IModelView view)
 		{
-			Node node = view.GetSelection();
+			Node node = view.ReadNode();
 			for (int i = 0; i < node.Children.Capacity; i++)
 			{
-				node.Children.Add(ReadNode(view));
+				node.Children.Add(ReadTree(view));
 			}
 			return node;
 		}
 
-		public IExporter Metadata
+		public IExporter Exporter
 		{
 			get
 			{
-				return metadata;
+				return exporter;
 			}
 			private set
 			{
-				metadata = value;
+				exporter = value;
 			}
 		}
 
-		public IImporter Layout
+		public IImporter Importer
 		{
 			get
 			{
-				return layout;
+				return importer;
 			}
 			private set
 			{
-				layout = value;
+				importer = value;
 			}
 		}
 
-		public IProgressSink Info
+		public IProgressSink Progress
 		{
 			get
 			{
-				return info;
+				return progress;
 			}
 			private set
 			{
-				info = value;
+				progress = value;
 			}
 		}
 
@@ -322,7 +321,7 @@ internal partial class SceneLoader
 				};
 			}
 
-			public Model GetCurrentModel()
+			public Model ReadModel()
 			{
 				Model model = new Model
 				{
@@ -349,7 +348,7 @@ internal partial class SceneLoader
 				return model;
 			}
 
-			public void Clear()
+			public void SkipModel()
 			{
 				SkipString();
 				SkipString();
@@ -369,7 +368,7 @@ internal partial class SceneLoader
 				}
 			}
 
-			public Node GetSelection()
+			public Node ReadNode()
 			{
 				MeshType kind = ReadNodeKind();
 				string name = ReadString();
@@ -455,7 +454,7 @@ internal partial class SceneLoader
 				return items.ToArray();
 			}
 
-			public Node GetRoot()
+			public Node ReadNodeWithoutGeometry()
 			{
 				MeshType kind = ReadNodeKind();
 				string name = ReadString();
@@ -513,7 +512,7 @@ internal partial class SceneLoader
 				return node;
 			}
 
-			public int ReadNodeLength()
+			public int SkipNode()
 			{
 				MeshType kind = ReadNodeKind();
 				SkipString();

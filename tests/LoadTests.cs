@@ -81,7 +81,7 @@ public class LoadTests
 
 		public Model Import(BufferedBinaryReader reader)
 		{
-			((IModelView)reader).Clear();
+			((IModelView)reader).SkipModel();
 			return Imported = new Model { Name = "imported" };
 		}
 	}
