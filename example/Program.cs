@@ -21,7 +21,7 @@ internal static class Program
 		Console.WriteLine("header: version " + document.Header.Version + ", flags " + document.Header.Flags);
 		foreach (Metadata section in document.Entries.Values)
 		{
-			Console.WriteLine("section " + section.Key + ": " + section.Priority + " bytes" + (section.IsEnabled ? "" : " (disabled)"));
+			Console.WriteLine("section " + section.Key + ": " + section.Length + " bytes" + (section.IsEnabled ? "" : " (disabled)"));
 		}
 		foreach (Model model in document.Models.Values)
 		{

@@ -10,7 +10,7 @@ interface IModelDocument
     Model GetModel(uint index);
     Node FindNode(string name);
     Node FindNodeByPath(string path);
-    int IndexOfChild(Node parent, string name);
+    int RemoveChildren(Node parent, string name);
     int IndexOfNode(string name);
     Node FindFirstNode(Func<Node, bool> predicate);
     void RemoveNode(string name);

@@ -51,7 +51,7 @@ sealed class ModelWriter : PrefixedBinaryWriter
         // Enabled is stored as an int of 0 or 1, not as a bool byte.
         this.Write(metadata.IsEnabled ? 1 : 0);
         this.Write(metadata.Key);
-        this.Write(metadata.Priority);
+        this.Write(metadata.Length);
     }
 
     public void WriteModel(Model model)

@@ -32,7 +32,7 @@ internal partial class SceneLoader
 
 		byte[] IExporter.Export(string name, BufferedBinaryReader reader, int size)
 		{
-			if (PathsEqual(name, openerName))
+			if (NamesEqual(name, openerName))
 			{
 				Stream target = opener?.Invoke(size);
 				if (target != null)
@@ -45,7 +45,7 @@ internal partial class SceneLoader
 			return null;
 		}
 
-		internal static bool PathsEqual(string first, string second)
+		internal static bool NamesEqual(string first, string second)
 		{
 			return first == second;
 		}
@@ -103,7 +103,7 @@ internal partial class SceneLoader
 		public IModelDocument CreateEmpty()
 		{
 			SceneLoader document = new SceneLoader(null);
-			document.SetRoot(new ModelHeader());
+			document.SetHeader(new ModelHeader());
 			document.SetSections(new Dictionary<string, Metadata>());
 			document.SetBlobs(new Dictionary<string, byte[]>());
 			document.SetMaterials(new Dictionary<string, Model>());
@@ -124,7 +124,7 @@ internal partial class SceneLoader
 			Progress = progress;
 			SceneLoader document = new SceneLoader(path);
 			Progress?.Report("header");
-			document.SetRoot(reader.ReadHeader());
+			document.SetHeader(reader.ReadHeader());
 			Progress?.Report("sections");
 			Dictionary<string, Metadata> sections = new Dictionary<string, Metadata>();
 			Dictionary<string, byte[]> blobs = new Dictionary<string, byte[]>();
@@ -138,11 +138,11 @@ internal partial class SceneLoader
 				{
 					// An exporter that returns null keeps no bytes for the section.
 					Exporter.Report(section.Key);
-					data = Exporter.Export(section.Key, reader, section.Priority);
+					data = Exporter.Export(section.Key, reader, section.Length);
 				}
 				else
 				{
-					data = MemoryGuard.CreateForBytes(section.Priority).InvokeWithRetry(() => reader.ReadBytes(section.Priority));
+					data = MemoryGuard.CreateForBytes(section.Length).InvokeWithRetry(() => reader.ReadBytes(section.Length));
 				}
 				if (data != null)
 				{
@@ -312,12 +312,12 @@ internal partial class SceneLoader
 			{
 				int enabled = ReadInt32();
 				string key = ReadString();
-				uint priority = ReadUInt32();
+				uint length = ReadUInt32();
 				return new Metadata
 				{
 					IsEnabled = enabled == 1,
 					Key = key,
-					Priority = (int)priority
+					Length = (int)length
 				};
 			}
 

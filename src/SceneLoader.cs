@@ -10,7 +10,7 @@ internal partial class SceneLoader : IModelDocument
 {
 	private readonly string sourcePath;
 
-	private ModelHeader root;
+	private ModelHeader header;
 
 	private Dictionary<string, Metadata> sections;
 
@@ -34,14 +34,14 @@ internal partial class SceneLoader : IModelDocument
 		sourcePath = path;
 	}
 
-	public ModelHeader GetRoot()
+	public ModelHeader GetHeader()
 	{
-		return root;
+		return header;
 	}
 
-	public void SetRoot(ModelHeader header)
+	public void SetHeader(ModelHeader value)
 	{
-		root = header;
+		header = value;
 	}
 
 	public Dictionary<string, Metadata> GetSections()
@@ -94,7 +94,7 @@ internal partial class SceneLoader : IModelDocument
 		isValid = value;
 	}
 
-	public ModelHeader Header => root;
+	public ModelHeader Header => header;
 
 	public Dictionary<string, Metadata> Entries => sections;
 
@@ -168,7 +168,7 @@ internal partial class SceneLoader : IModelDocument
 	/// </summary>
 	public void RemoveNode(string name)
 	{
-		if (IndexOfChild(rootNode, name) > 0)
+		if (RemoveChildren(rootNode, name) > 0)
 		{
 			SetIsValid(false);
 		}
@@ -220,7 +220,7 @@ internal partial class SceneLoader : IModelDocument
 		return enumerator;
 	}
 
-	public int IndexOfChild(Node parent, string name)
+	public int RemoveChildren(Node parent, string name)
 	{
 		int count = 0;
 		for (int i = 0; i < parent.Children.Count; i++)
@@ -234,7 +234,7 @@ internal partial class SceneLoader : IModelDocument
 			}
 			else if (child.Kind == MeshType.Base)
 			{
-				count += IndexOfChild(child, name);
+				count += RemoveChildren(child, name);
 			}
 		}
 		return count;
@@ -259,7 +259,7 @@ internal partial class SceneLoader : IModelDocument
 		context.writer = new ModelWriter(OpenFile(path, FileMode.Create, FileAccess.ReadWrite));
 		try
 		{
-			context.writer.WriteHeader(root);
+			context.writer.WriteHeader(header);
 			WriteInt(context.writer, sections.Count);
 			foreach (Metadata section in sections.Values)
 			{
@@ -464,9 +464,9 @@ internal partial class SceneLoader : IModelDocument
 
 		public WriteContext context;
 
-		internal Stream OpenSection(int priority)
+		internal Stream OpenSection(int length)
 		{
-			section.Priority = priority;
+			section.Length = length;
 			context.writer.WriteTableEntry(section);
 			FlushWriter(context.writer);
 			return GetBaseStream(context.writer);

@@ -60,7 +60,7 @@ internal sealed class SceneWriter : PrefixedBinaryWriter
 	{
 		Write(m.IsEnabled ? 1 : 0);
 		Write(m.Key);
-		Write(m.Priority);
+		Write(m.Length);
 	}
 	public void WriteModel(Model m)
 	{
@@ -223,15 +223,15 @@ internal sealed class SceneWriter : PrefixedBinaryWriter
 			if (UseAlignment) writer.WriteMeshType(default(MeshType));
 			if (SceneName != null)
 			{
-				writer.WriteTableEntry(new Metadata { Key = SceneName, IsEnabled = true, Priority = Padding.Length });
+				writer.WriteTableEntry(new Metadata { Key = SceneName, IsEnabled = true, Length = Padding.Length });
 				writer.Write(Padding);
 			}
 			foreach (Metadata item in document.Entries.Values)
 			{
 				Metadata entry = item;
-				// Priority is overwritten with the data length so the table entry records exactly
+				// Length is overwritten with the data's length, so the table entry records exactly
 				// how many bytes follow it; a key missing from EntryData throws here.
-				entry.Priority = document.EntryData[entry.Key].Length;
+				entry.Length = document.EntryData[entry.Key].Length;
 				writer.WriteTableEntry(entry);
 				writer.Write(document.EntryData[entry.Key]);
 			}
@@ -239,7 +239,7 @@ internal sealed class SceneWriter : PrefixedBinaryWriter
 			{
 				foreach (Metadata entry in document.Entries.Values)
 				{
-					writer.WriteTableEntry(new Metadata { Key = entry.Key, IsEnabled = true, Priority = Padding.Length });
+					writer.WriteTableEntry(new Metadata { Key = entry.Key, IsEnabled = true, Length = Padding.Length });
 					writer.Write(Padding);
 				}
 			}

@@ -222,14 +222,14 @@ class Node
     /// Non-dummy nodes count their vertex buffers and ignore children; a dummy sums its children
     /// recursively, so Children must be non-null on every dummy.
     /// </summary>
-    public int NodeCount
+    public int VertexCount
     {
         get
         {
             if (Kind != MeshType.Base)
                 return VertexBuffers.Length;
 
-            return Children.Sum(x => x.NodeCount);
+            return Children.Sum(x => x.VertexCount);
         }
     }
 
@@ -303,7 +303,7 @@ class Metadata
 {
     public string Key;
     public bool IsEnabled;
-    public int Priority;
+    public int Length;
 
     public Metadata DeepCopy()
     {
@@ -311,7 +311,7 @@ class Metadata
         {
             Key = Key,
             IsEnabled = IsEnabled,
-            Priority = Priority
+            Length = Length
         };
     }
 }

@@ -78,11 +78,11 @@ public class UtilityTests
 		Assert.Equal(model.Channels[0].Values, copy.Channels[0].Values);
 		Assert.NotSame(model.Channels[0].Values, copy.Channels[0].Values);
 
-		Metadata metadata = new Metadata { Key = "k", IsEnabled = true, Priority = 4 };
+		Metadata metadata = new Metadata { Key = "k", IsEnabled = true, Length = 4 };
 		Assert.Equivalent(metadata, metadata.DeepCopy(), strict: true);
 
 		Node root = Scenes.Build().Root;
-		Assert.Equal(3, root.NodeCount);
+		Assert.Equal(3, root.VertexCount);
 		Assert.Equal(3, root.TriangleCount);
 		Assert.Equal("door", root.FindChild("body").FindChild("door").Name);
 		Assert.Null(root.Children[1].FindChild("door"));
