@@ -3,23 +3,23 @@ using System.Runtime.CompilerServices;
 
 internal static class Base64Tools
 {
-	public static bool ContainsItem<T0>(this T0[] ältere, T0 wert)
+	public static bool ContainsItem<T>(this T[] array, T value)
 	{
-		return Array.IndexOf<T0>(ältere, wert) != -1;
+		return Array.IndexOf<T>(array, value) != -1;
 	}
 
 	/// <summary>
 	/// An empty prefix always matches.
 	/// </summary>
-	public static bool StartsWith(this byte[] ältere, params byte[] byte_1)
+	public static bool StartsWith(this byte[] bytes, params byte[] prefix)
 	{
-		if (ältere.Length < byte_1.Length)
+		if (bytes.Length < prefix.Length)
 		{
 			return false;
 		}
-		for (int i = 0; i < byte_1.Length; i++)
+		for (int i = 0; i < prefix.Length; i++)
 		{
-			if (ältere[i] != byte_1[i])
+			if (bytes[i] != prefix[i])
 			{
 				return false;
 			}
@@ -39,11 +39,11 @@ internal static class Base64Tools
 			try
 			{
 				// Missing padding is appended, so unpadded output from EncodeBase64 decodes again.
-				// Length 6 gives num 2, and num is 4 when no padding is needed.
-				int num = 4 - str.Length % 4;
-				if (num < 4 && num > 0)
+				// Length 6 gives padding 2, and padding is 4 when none is needed.
+				int padding = 4 - str.Length % 4;
+				if (padding < 4 && padding > 0)
 				{
-					str += TextHelper.yb(Module.dn<string>(3602291965u), num);
+					str += TextHelper.Repeat(Module.dn<string>(3602291965u), padding);
 				}
 				result = Convert.FromBase64String(str);
 			}

@@ -13,12 +13,12 @@ internal static class CryptoHelper
 {
 	public static byte[] RandomBytes(int lengthInBytes)
 	{
-		byte[] array = new byte[lengthInBytes];
+		byte[] bytes = new byte[lengthInBytes];
 		using (RandomNumberGenerator generator = CreateRandomGenerator())
 		{
-			FillRandomBytes(generator, array);
+			FillRandomBytes(generator, bytes);
 		}
-		return array;
+		return bytes;
 	}
 
 	public static byte[] RandomKey()
@@ -30,27 +30,27 @@ internal static class CryptoHelper
 	{
 		// The token is trimmed base64 that decodes to three fields split by ';' (byte 59): a
 		// leading field, the salt pattern, and a key part.
-		byte[] array = Base64Tools.DecodeBase64(TrimText(token));
-		if (array == null)
+		byte[] decoded = Base64Tools.DecodeBase64(TrimText(token));
+		if (decoded == null)
 		{
 			throw NewInvalidDataError();
 		}
 		// A token with no ';' at all is rejected as invalid data.
-		int num = Array.IndexOf<byte>(array, 59);
-		if (num == -1)
+		int firstSeparator = Array.IndexOf<byte>(decoded, 59);
+		if (firstSeparator == -1)
 		{
 			throw NewInvalidDataError();
 		}
 		// The second ';' is searched from just after the first, so the middle field may be empty
 		// but two separators are required.
-		int num2 = Array.IndexOf<byte>(array, 59, num + 1);
-		if (num2 == -1)
+		int secondSeparator = Array.IndexOf<byte>(decoded, 59, firstSeparator + 1);
+		if (secondSeparator == -1)
 		{
 			throw NewInvalidDataError();
 		}
 		// The key part is decoded from base64 again, and its first four bytes give the cache seed,
 		// so it needs at least four decoded bytes.
-		uint seed = ReadUInt32(Base64Tools.DecodeBase64(DecodeText(AsciiEncoding(), array, num2 + 1, array.Length - num2 - 1)) ?? throw NewException(Module.dp<string>(3809459394u)), 0);
+		uint seed = ReadUInt32(Base64Tools.DecodeBase64(DecodeText(AsciiEncoding(), decoded, secondSeparator + 1, decoded.Length - secondSeparator - 1)) ?? throw NewException(Module.dp<string>(3809459394u)), 0);
 		// Keys are cached by seed alone, so a second token with the same seed gets the first
 		// token's pattern and key.
 		StoredKey cached = SequenceExtensions.FirstMatchOrDefault<StoredKey, uint>(Keys, seed);
@@ -59,17 +59,17 @@ internal static class CryptoHelper
 			return cached;
 		}
 		SecureString secureStringForAes = NewSecureString();
-		int num3 = num2 + 1;
+		int i = secondSeparator + 1;
 		// Each byte of the key part becomes one char, which matches the ASCII text decoded above
 		// only while the bytes stay below 128.
-		while (num3 < array.Length)
+		while (i < decoded.Length)
 		{
-			AppendChar(secureStringForAes, (char)array[num3]);
-			num3++;
+			AppendChar(secureStringForAes, (char)decoded[i]);
+			i++;
 		}
 		MakeReadOnly(secureStringForAes);
 		// The pattern is the UTF-8 text between the two separators.
-		StoredKey result = new StoredKey(seed, DecodeText(Utf8Encoding(), array, num + 1, num2 - num - 1), secureStringForAes);
+		StoredKey result = new StoredKey(seed, DecodeText(Utf8Encoding(), decoded, firstSeparator + 1, secondSeparator - firstSeparator - 1), secureStringForAes);
 		Keys.Add(result);
 		return result;
 	}
@@ -101,7 +101,7 @@ internal static class CryptoHelper
 		// The seed written to the output is the key's first four bytes XORed with the IV's first
 		// four, both read in machine byte order.
 		uint seed = ReadUInt32(keyBytes, 0) ^ ReadUInt32(iv, 0);
-		byte[] array = GetBytes(Utf8Encoding(), text);
+		byte[] plainBytes = GetBytes(Utf8Encoding(), text);
 		string result;
 		using (AesManaged aesManaged = NewAesManaged())
 		{
@@ -114,7 +114,7 @@ internal static class CryptoHelper
 				// only after this block closes.
 				using (CryptoStream stream = NewCryptoStream(buffer, encryptor, CryptoStreamMode.Write))
 				{
-					WriteBytes(stream, array, 0, array.Length);
+					WriteBytes(stream, plainBytes, 0, plainBytes.Length);
 				}
 				// Output layout: 4-byte seed, 16-byte IV, then the ciphertext, all as padded
 				// base64.
@@ -269,11 +269,11 @@ internal static class CryptoHelper
 			}
 		}
 
-		public StoredKey(uint seed, string token, SecureString secureStringForAes)
+		public StoredKey(uint seed, string pattern, SecureString secureStringForAes)
 		{
 			this.seed = seed;
 			this.ahc = seed;
-			this.pattern = token;
+			this.pattern = pattern;
 			this.password = secureStringForAes;
 		}
 

@@ -4,23 +4,23 @@ using System.Runtime;
 internal class MemoryGuard
 {
     private readonly int requiredMegabytes;
-    private MemoryGuard(int memory_usage_in_mb) {
-        this.requiredMegabytes = memory_usage_in_mb;
+    private MemoryGuard(int requiredMegabytes) {
+        this.requiredMegabytes = requiredMegabytes;
     }
     /// <summary>
     /// Adds a 10 MB margin; 50 MB of bytes gives 60 MB required.
     /// </summary>
-    internal static MemoryGuard CreateForBytes(int memory) => new MemoryGuard(10 + memory / 1024 / 1024);
-    private T0 InvokeGuarded<T0>(Func<T0> fp) {
+    internal static MemoryGuard CreateForBytes(int bytes) => new MemoryGuard(10 + bytes / 1024 / 1024);
+    private T InvokeGuarded<T>(Func<T> function) {
         // Requests under 20 MB skip the fail point and run directly.
         if (this.requiredMegabytes < 20)
-            return fp();
+            return function();
         // MemoryFailPoint throws InsufficientMemoryException when the requested megabytes cannot
         // be reserved.
         MemoryFailPoint failPoint = MemoryGuard.CreateFailPoint(this.requiredMegabytes);
         try
         {
-            return fp();
+            return function();
         }
         finally
         {
@@ -28,26 +28,26 @@ internal class MemoryGuard
                 MemoryGuard.ReleaseFailPoint(failPoint);
         }
     }
-    public T0 InvokeWithRetry<T0>(Func<T0> fp) {
-        T0 obj = default;
+    public T InvokeWithRetry<T>(Func<T> function) {
+        T obj = default;
         try
         {
-            obj = this.InvokeGuarded<T0>(fp);
+            obj = this.InvokeGuarded<T>(function);
         }
         catch (InsufficientMemoryException)
         {
             // The retry happens only once; a second failure propagates to the caller.
             GcHelper.ForceFullCollection();
-            obj = this.InvokeGuarded<T0>(fp);
+            obj = this.InvokeGuarded<T>(function);
         }
         catch (OutOfMemoryException)
         {
             GcHelper.ForceFullCollection();
-            obj = this.InvokeGuarded<T0>(fp);
+            obj = this.InvokeGuarded<T>(function);
         }
         return obj;
     }
-    internal static MemoryFailPoint CreateFailPoint(int f0) => new MemoryFailPoint(f0);
+    internal static MemoryFailPoint CreateFailPoint(int megabytes) => new MemoryFailPoint(megabytes);
     internal static void ReleaseFailPoint(IDisposable failPoint) {
         failPoint.Dispose();
     }

@@ -17,11 +17,11 @@ internal class PrefixedBinaryWriter : BinaryWriter
 
 	protected void WriteFloats(float[] floats)
 	{
-		int num = 0;
-		while (num < floats.Length)
+		int i = 0;
+		while (i < floats.Length)
 		{
-			PrefixedBinaryWriter.WriteFloat(this, floats[num]);
-			num++;
+			PrefixedBinaryWriter.WriteFloat(this, floats[i]);
+			i++;
 		}
 	}
 

@@ -9,10 +9,10 @@ internal static class SequenceExtensions
     /// Returns the first element whose ahc equals item, or default when none match or the sequence
     /// is empty. A null ahc matches a null item.
     /// </summary>
-    public static T0 FirstMatchOrDefault<T0, T1>(this IEnumerable<T0> function, T1 item) where T0 : KeyBase<T1> {
-        if (function is null)
+    public static T FirstMatchOrDefault<T, TKey>(this IEnumerable<T> source, TKey item) where T : KeyBase<TKey> {
+        if (source is null)
             throw SequenceExtensions.NewArgumentNullException(Module.dq<string>(1417030456u));
-        foreach (T0 current in function)
+        foreach (T current in source)
         {
             if (SequenceExtensions.AreEqual((object)current.ahc, (object)item))
                 return current;

@@ -5,7 +5,7 @@ internal static class TextHelper
 	/// <summary>
 	/// The text repeated count times.
 	/// </summary>
-	internal static string yb(string text, int count)
+	internal static string Repeat(string text, int count)
 	{
 		return string.Concat(Enumerable.Repeat(text, count));
 	}
