@@ -29,51 +29,45 @@ internal static class Base64Tools
 
 	public static byte[] DecodeBase64(this string str)
 	{
-		byte[] result;
 		if (string.IsNullOrWhiteSpace(str))
 		{
-			result = null;
+			return null;
 		}
-		else
+		try
 		{
-			try
+			// Missing padding is appended, so unpadded output from EncodeBase64 decodes again.
+			// Length 6 gives padding 2, and padding is 4 when none is needed.
+			int padding = 4 - str.Length % 4;
+			if (padding < 4 && padding > 0)
 			{
-				// Missing padding is appended, so unpadded output from EncodeBase64 decodes again.
-				// Length 6 gives padding 2, and padding is 4 when none is needed.
-				int padding = 4 - str.Length % 4;
-				if (padding < 4 && padding > 0)
-				{
-					str += TextHelper.Repeat(Module.dn<string>(3602291965u), padding);
-				}
-				result = Convert.FromBase64String(str);
+				str += TextHelper.Repeat(Module.dn<string>(3602291965u), padding);
 			}
-			catch
-			{
-				result = null;
-			}
+			return Convert.FromBase64String(str);
 		}
-		return result;
+		catch
+		{
+			return null;
+		}
 	}
 
 	public static string EncodeBase64(this byte[] buffer)
 	{
-		string result = null;
-		if (buffer != null)
+		if (buffer == null)
 		{
-			try
-			{
-				// Padding is stripped here, so the output is not standard padded base64.
-				result = Convert.ToBase64String(buffer).TrimEnd(new char[]
-				{
-					'='
-				});
-			}
-			catch
-			{
-				result = null;
-			}
+			return null;
 		}
-		return result;
+		try
+		{
+			// Padding is stripped here, so the output is not standard padded base64.
+			return Convert.ToBase64String(buffer).TrimEnd(new char[]
+			{
+				'='
+			});
+		}
+		catch
+		{
+			return null;
+		}
 	}
 
 	internal static bool IsBlank(string text)

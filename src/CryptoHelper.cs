@@ -102,7 +102,6 @@ internal static class CryptoHelper
 		// four, both read in machine byte order.
 		uint seed = ReadUInt32(keyBytes, 0) ^ ReadUInt32(iv, 0);
 		byte[] plainBytes = GetBytes(Utf8Encoding(), text);
-		string result;
 		using (AesManaged aesManaged = NewAesManaged())
 		{
 			// Bytes 4 and up form the AES key, so the decoded key must be 20, 28 or 36 bytes long
@@ -118,10 +117,9 @@ internal static class CryptoHelper
 				}
 				// Output layout: 4-byte seed, 16-byte IV, then the ciphertext, all as padded
 				// base64.
-				result = ToBase64String(ToBytes(seed).Concat(iv).Concat(ToByteArray(buffer)).ToArray<byte>());
+				return ToBase64String(ToBytes(seed).Concat(iv).Concat(ToByteArray(buffer)).ToArray<byte>());
 			}
 		}
-		return result;
 	}
 
 	/// <summary>

@@ -29,23 +29,21 @@ internal class MemoryGuard
         }
     }
     public T InvokeWithRetry<T>(Func<T> function) {
-        T obj = default;
         try
         {
-            obj = this.InvokeGuarded<T>(function);
+            return this.InvokeGuarded<T>(function);
         }
         catch (InsufficientMemoryException)
         {
             // The retry happens only once; a second failure propagates to the caller.
             GcHelper.ForceFullCollection();
-            obj = this.InvokeGuarded<T>(function);
+            return this.InvokeGuarded<T>(function);
         }
         catch (OutOfMemoryException)
         {
             GcHelper.ForceFullCollection();
-            obj = this.InvokeGuarded<T>(function);
+            return this.InvokeGuarded<T>(function);
         }
-        return obj;
     }
     internal static MemoryFailPoint CreateFailPoint(int megabytes) => new MemoryFailPoint(megabytes);
     internal static void ReleaseFailPoint(IDisposable failPoint) {

@@ -310,14 +310,11 @@ internal partial class SceneLoader
 
 			public Metadata ReadSection()
 			{
-				int enabled = ReadInt32();
-				string key = ReadString();
-				uint length = ReadUInt32();
 				return new Metadata
 				{
-					IsEnabled = enabled == 1,
-					Key = key,
-					Length = (int)length
+					IsEnabled = ReadInt32() == 1,
+					Key = ReadString(),
+					Length = (int)ReadUInt32()
 				};
 			}
 
@@ -370,16 +367,12 @@ internal partial class SceneLoader
 
 			public Node ReadNode()
 			{
-				MeshType kind = ReadNodeKind();
-				string name = ReadString();
-				int childCount = ReadInt32();
-				bool hidden = ReadBoolean();
 				Node node = new Node
 				{
-					Kind = kind,
-					Name = name,
-					Children = new List<Node>(childCount),
-					IsHidden = hidden
+					Kind = ReadNodeKind(),
+					Name = ReadString(),
+					Children = new List<Node>(ReadInt32()),
+					IsHidden = ReadBoolean()
 				};
 				switch (node.Kind)
 				{
@@ -456,16 +449,12 @@ internal partial class SceneLoader
 
 			public Node ReadNodeWithoutGeometry()
 			{
-				MeshType kind = ReadNodeKind();
-				string name = ReadString();
-				int childCount = ReadInt32();
-				bool hidden = ReadBoolean();
 				Node node = new Node
 				{
-					Kind = kind,
-					Name = name,
-					Children = new List<Node>(childCount),
-					IsHidden = hidden
+					Kind = ReadNodeKind(),
+					Name = ReadString(),
+					Children = new List<Node>(ReadInt32()),
+					IsHidden = ReadBoolean()
 				};
 				switch (node.Kind)
 				{

@@ -215,9 +215,7 @@ internal partial class SceneLoader : IModelDocument
 
 	public IEnumerable<Node> EnumerateNodes()
 	{
-		NodeEnumerator enumerator = new NodeEnumerator(-2);
-		enumerator.owner = this;
-		return enumerator;
+		return new NodeEnumerator(-2) { owner = this };
 	}
 
 	public int RemoveChildren(Node parent, string name)

@@ -226,9 +226,8 @@ internal sealed class SceneWriter : PrefixedBinaryWriter
 				writer.WriteTableEntry(new Metadata { Key = SceneName, IsEnabled = true, Length = Padding.Length });
 				writer.Write(Padding);
 			}
-			foreach (Metadata item in document.Entries.Values)
+			foreach (Metadata entry in document.Entries.Values)
 			{
-				Metadata entry = item;
 				// Length is overwritten with the data's length, so the table entry records exactly
 				// how many bytes follow it; a key missing from EntryData throws here.
 				entry.Length = document.EntryData[entry.Key].Length;

@@ -14,7 +14,7 @@ internal static class SequenceExtensions
             throw SequenceExtensions.NewArgumentNullException(Module.dq<string>(1417030456u));
         foreach (T current in source)
         {
-            if (SequenceExtensions.AreEqual((object)current.ahc, (object)item))
+            if (SequenceExtensions.AreEqual(current.ahc, item))
                 return current;
         }
         return default;
