@@ -34,8 +34,8 @@ enum MeshType
 }
 
 /// <summary>
-/// Version and Flags are written by ModelWriter.WriteHeader; Flags is only written when Version is above
-/// 5.
+/// Version and Flags are written by ModelWriter.WriteHeader; Flags is only written when Version is
+/// above 5.
 /// </summary>
 class ModelHeader
 {
